@@ -38,7 +38,7 @@ namespace DRAVALIN.Device
         ~PCI8158()
         {
             // Finalizer path. It runs the full Dispose, including the thread join and the card
-            // release.
+            // release, which closes the card only if this device still has it open.
             this.Dispose();
         }
 
@@ -133,6 +133,7 @@ namespace DRAVALIN.Device
                 // Turns off card interrupts before closing the card.
                 IntCcontrol(this.m_CardNum, 0);
                 this._lastMessage = DRAVALIN.Device.PCI8158Wrapper._8158_close();
+                this.m_bActive = false;
             }
             // m_Velocity is cleared and set to null. After Release, any call that indexes
             // m_Velocity (moves, jog, stop, home, soft limit) throws NullReferenceException until
@@ -309,9 +310,8 @@ namespace DRAVALIN.Device
 
         public override bool MotionDone(int AxisNo)
         {
-            // Compares the motion-done result with _lastMessage without updating it. The answer
-            // depends on whatever the previous call stored there.
-            if (this._lastMessage != DRAVALIN.Device.PCI8158Wrapper._8158_motion_done((short)AxisNo))
+            // The card answers 0 once the axis has stopped. _lastMessage is not updated.
+            if (DRAVALIN.Device.PCI8158Wrapper._8158_motion_done((short)AxisNo) != 0)
                 return false;
             return true;
         }
