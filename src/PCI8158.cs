@@ -30,8 +30,9 @@ namespace DRAVALIN.Device
             this.m_ReadWaitHandleExist = new System.Threading.AutoResetEvent(false);
             // The poll thread starts from the constructor, before CardInitial has run. Until the
             // card is open, it reads status for m_AxisNum axes from a card that may not be
-            // initialised yet.
+            // initialised yet. It is a background thread, so it does not keep the process alive.
             this.m_Thread = new System.Threading.Thread(new System.Threading.ThreadStart(ThreadProc));
+            this.m_Thread.IsBackground = true;
             this.m_Thread.Start();
         }
 
@@ -53,9 +54,9 @@ namespace DRAVALIN.Device
             }
             if (this.m_Thread != null)
             {
-                // Waits up to 500 ms for the loop's exit signal, then joins the thread. The join
-                // has no timeout, so Dispose blocks until the thread ends.
-                if (this.m_ReadWaitHandleExist.WaitOne(500))
+                // Waits up to 500 ms for the loop's exit signal; a thread that has not signalled by
+                // then is aborted before the join.
+                if (!this.m_ReadWaitHandleExist.WaitOne(500))
                 {
                     this.m_Thread.Abort();
                 }
@@ -109,9 +110,9 @@ namespace DRAVALIN.Device
             short tmpManual_ID = (short)Manual_ID;
             ushort CardId = (ushort)this.m_CardNum;
             this._lastMessage = DRAVALIN.Device.PCI8158Wrapper._8158_initial(ref CardId, tmpManual_ID);
-            // The config-file result overwrites the initial() result. Success is judged only on
-            // the last call, so an initial() error is lost if the config load returns 0.
-            this._lastMessage = DRAVALIN.Device.PCI8158Wrapper._8158_config_from_file2(this.m_FilePath);
+            // The config file is loaded only when initial() succeeded, so an initial() error stays.
+            if (this._lastMessage == 0)
+                this._lastMessage = DRAVALIN.Device.PCI8158Wrapper._8158_config_from_file2(this.m_FilePath);
             this.m_CardNum = CardId;
             CardID_InBit = this.m_CardNum;
 
@@ -410,7 +411,7 @@ namespace DRAVALIN.Device
                 // The flag is checked again after waking, so Dispose can stop the loop without one
                 // more round of card reads.
                 if (this.m_IsTerminate)
-                    return;
+                    break;
                 // Holds the device lock for the whole sweep. Other code that locks this instance
                 // waits until every axis has been read.
                 lock (this)
@@ -418,9 +419,10 @@ namespace DRAVALIN.Device
                     UInt16 Status = 0;
                     for (int i = 0; i < this.m_AxisNum; i++)
                     {
-                        // Each read overwrites _lastMessage from this background thread, which can
-                        // change what GetLastMessage and MotionDone see on other threads.
-                        Status = this.GetAxisStatus(i);
+                        // Reads the card directly, so _lastMessage, which other threads read
+                        // through GetLastMessage, is left alone.
+                        Status = 0;
+                        DRAVALIN.Device.PCI8158Wrapper._8158_get_io_status((short)i, ref Status);
                         // Status is pushed only while a setup form exists and a handler is
                         // attached.
                         if (this.m_DelegateOnGetAxisStatus != null && this.m_SetupForm != null)

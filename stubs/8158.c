@@ -49,6 +49,7 @@ static short end_at(short a, double target)
 
 short _8158_initial(unsigned short *card_id, short manual_id)
 {
+    RANGE(manual_id, 0, 1);
     memset(ax, 0, sizeof ax);
     open_card = 1;
     *card_id = 0;

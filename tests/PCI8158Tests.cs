@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -48,6 +49,9 @@ public class PCI8158Tests
         }
     }
 
+    // A host that drops its device without Dispose, run as its own process.
+    static void Main() { Creator().CreateInstance(); }
+
     [Fact]
     public void CreatorGivesNewDevicesThatOpenAndCloseTheCard()
     {
@@ -65,7 +69,14 @@ public class PCI8158Tests
             second.SetParameter("FilePath", ConfigFile);
             Assert.True(second.Initiate());
             Assert.Equal(0, Result(second, () => second.GetPosition(0)));
+            int badId = 0;
+            Assert.False(first.CardInitial(ref badId, 2));
         }
+        var host = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(PCI8158Tests).Assembly.Location + "\"") { UseShellExecute = false });
+        bool exited = host.WaitForExit(10000);
+        if (!exited)
+            host.Kill();
+        Assert.True(exited);
     }
 
     [Fact]
@@ -268,6 +279,9 @@ public class PCI8158Tests
                 Assert.Equal(-2, device.GetLastMessage());
                 Assert.True(device.MotionDone(0));
             }
+            device.GetPosition(99);
+            Thread.Sleep(150);
+            Assert.Equal(-2, device.GetLastMessage());
         }
     }
 }
