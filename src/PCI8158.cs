@@ -14,7 +14,7 @@ namespace DRAVALIN.Device
         private bool m_IsTerminate;
         private System.Threading.Thread m_Thread;
         private System.Threading.EventWaitHandle m_ReadWaitHandle;
-        private System.Threading.AutoResetEvent m_ReadWaitHandleExist;
+        private System.Threading.AutoResetEvent m_ReadWaitHandleExit;
         private MotionSetupForm m_SetupForm;
 
         public PCI8158()
@@ -27,7 +27,7 @@ namespace DRAVALIN.Device
             this.m_ReadWaitHandle = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset);
             // The poll thread signals this just before it exits, so Dispose can tell whether the
             // loop finished.
-            this.m_ReadWaitHandleExist = new System.Threading.AutoResetEvent(false);
+            this.m_ReadWaitHandleExit = new System.Threading.AutoResetEvent(false);
             // The poll thread starts from the constructor, before CardInitial has run. Until the
             // card is open, it reads status for m_AxisNum axes from a card that may not be
             // initialised yet. It is a background thread, so it does not keep the process alive.
@@ -56,14 +56,14 @@ namespace DRAVALIN.Device
             {
                 // Waits up to 500 ms for the loop's exit signal; a thread that has not signalled by
                 // then is aborted before the join.
-                if (!this.m_ReadWaitHandleExist.WaitOne(500))
+                if (!this.m_ReadWaitHandleExit.WaitOne(500))
                 {
                     this.m_Thread.Abort();
                 }
                 this.m_Thread.Join();
             }
             this.m_ReadWaitHandle = null;
-            this.m_ReadWaitHandleExist = null;
+            this.m_ReadWaitHandleExit = null;
             this.m_Thread = null;
             // The card is closed only after the poll thread has stopped, so no status read can hit
             // a closed card.
@@ -437,7 +437,7 @@ namespace DRAVALIN.Device
                     }
                 }
             }
-            this.m_ReadWaitHandleExist.Set();
+            this.m_ReadWaitHandleExit.Set();
         }
     }
 }
