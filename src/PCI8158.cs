@@ -107,9 +107,8 @@ namespace DRAVALIN.Device
             // CardID_InBit is passed in as the requested card id and handed back holding the id
             // the driver returned.
             this.m_CardNum = CardID_InBit;
-            short tmpManual_ID = (short)Manual_ID;
             ushort CardId = (ushort)this.m_CardNum;
-            this._lastMessage = DRAVALIN.Device.PCI8158Wrapper._8158_initial(ref CardId, tmpManual_ID);
+            this._lastMessage = DRAVALIN.Device.PCI8158Wrapper._8158_initial(ref CardId, (short)Manual_ID);
             // The config file is loaded only when initial() succeeded, so an initial() error stays.
             if (this._lastMessage == 0)
                 this._lastMessage = DRAVALIN.Device.PCI8158Wrapper._8158_config_from_file2(this.m_FilePath);
@@ -195,7 +194,7 @@ namespace DRAVALIN.Device
             short ErrCounter = 0;
             this._lastMessage = DRAVALIN.Device.PCI8158Wrapper._8158_get_error_counter((short)AxisNo, ref ErrCounter);
             // The card returns a 16-bit counter, which is widened to int.
-            return (int)(ErrCounter);
+            return ErrCounter;
         }
 
         public override double GetPosTarget(int AxisNo)
